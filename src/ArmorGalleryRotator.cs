@@ -601,6 +601,9 @@ namespace ArmorGallery
 
             // Process dynamic rotation only if linked and enabled on ZDO
             if (!zn.GetZDO().GetBool("RotationEnabled", false)) return;
+            // A stand that was no gallery before this linking is drawn only when linking ends, so
+            // the gear hanging on it is still there for SaveStandItemsToChest.
+            if (s_activeLinkingStand == this && !m_wasAlreadyEnabledBeforeLinking) return;
 
             // Dedicated servers do not run the rotation
             if (ZNet.instance != null && ZNet.instance.IsDedicated()) return;

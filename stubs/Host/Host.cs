@@ -492,9 +492,8 @@ namespace ArmorGalleryHost
 
         private static string Hung(ZDO zdo, int slot)
         {
-            string name = zdo.GetString(ZDOVars.s_item + slot);
-            int hash = zdo.GetInt((ZDOVars.s_item + slot).GetStableHashCode());
-            return !string.IsNullOrEmpty(name) ? name : hash == ArmorGalleryLockedHash ? "locked" : hash == 0 ? "-" : ItemName(hash);
+            int hash = zdo.GetInt(ZDOVars.s_item + slot);
+            return hash == ArmorGalleryLockedHash ? "locked" : ItemName(hash);
         }
 
         private static readonly int ArmorGalleryLockedHash = "AG_LOCKED".GetStableHashCode();
@@ -559,7 +558,7 @@ namespace ArmorGalleryHost
         private static string SlotOf(Transform element)
         {
             Vector2 pos = ((RectTransform)element).anchoredPosition;
-            return $"{Math.Round(pos.x / 70f)},{Math.Round(-pos.y / 70f)}";
+            return $"{(int)Math.Round(pos.x / 70f)},{(int)Math.Round(-pos.y / 70f)}";
         }
     }
 }

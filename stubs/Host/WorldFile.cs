@@ -28,6 +28,7 @@ namespace ArmorGalleryHost
             public Dictionary<int, float[]> Vec3s { get; set; }
             public Dictionary<int, long[]> ZDOIDs { get; set; }
 
+            [System.Text.Json.Serialization.JsonIgnore]
             public Vector3 Position => new Vector3(Pos[0], Pos[1], Pos[2]);
 
             public ZDO ToZDO() => new ZDO

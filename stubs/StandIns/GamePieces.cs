@@ -65,7 +65,7 @@ public class VisEquipment : MonoBehaviour
     }
 
     /// <summary>The item hash drawn in a slot now (0 for nothing).</summary>
-    public int GetDrawnHash(VisSlot slot) => Math.Max(0, CurrentHash(slot));
+    public int GetDrawnHash(VisSlot slot) => CurrentHash(slot);
 
     private ref int CurrentHash(VisSlot slot)
     {
@@ -97,9 +97,10 @@ public class VisEquipment : MonoBehaviour
 }
 
 /// <summary>
-/// Shows items hung on its slots. Slot i keeps the item's prefab name as a string under the key
-/// ZDOVars.s_item + i (hashed into s_itemKeyHashes[i]), its variant under s_variantKeyHashes[i]
-/// and the item's own data under ItemDrop.SaveToZDO's keys for index i.
+/// Shows items hung on its slots. Slot i keeps the stable hash of the item's prefab name as an int
+/// under the key ZDOVars.s_item + i (hashed into s_itemKeyHashes[i]), its variant under
+/// s_variantKeyHashes[i] and the item's own data under ItemDrop.SaveToZDO's keys for index i. A
+/// key naming no known item counts as an empty slot.
 /// </summary>
 public class ArmorStand : MonoBehaviour
 {
@@ -165,7 +166,7 @@ public class ArmorStand : MonoBehaviour
         user.UnequipItem(item, false);
         user.GetInventory().RemoveItem(item);
         ZDO zdo = m_nview.GetZDO();
-        zdo.Set(s_itemKeyHashes[index], Utils.GetPrefabName(item.m_dropPrefab));
+        zdo.Set(s_itemKeyHashes[index], Utils.GetPrefabName(item.m_dropPrefab).GetStableHashCode());
         zdo.Set(s_variantKeyHashes[index], item.m_variant);
         ItemDrop.SaveToZDO(index, item, zdo);
         UpdateVisual();
@@ -173,7 +174,9 @@ public class ArmorStand : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveAttachment(int index) => !string.IsNullOrEmpty(m_nview.GetZDO().GetString(s_itemKeyHashes[index]));
+    public bool HaveAttachment(int index) => AttachedItem(index) != null;
+
+    private GameObject AttachedItem(int index) => ObjectDB.instance.GetItemPrefab(m_nview.GetZDO().GetInt(s_itemKeyHashes[index], 0));
 
     /// <summary>Spawns the slot's item at the drop point with its saved data and empties the slot.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -181,13 +184,9 @@ public class ArmorStand : MonoBehaviour
     {
         if (!HaveAttachment(index)) return;
         ZDO zdo = m_nview.GetZDO();
-        GameObject prefab = ObjectDB.instance.GetItemPrefab(zdo.GetString(s_itemKeyHashes[index]));
-        if (prefab != null)
-        {
-            GameObject drop = Instantiate(prefab, m_dropSpawnPoint.position, Quaternion.identity);
-            ItemDrop.LoadFromZDO(drop.GetComponent<ItemDrop>().m_itemData, zdo, index);
-        }
-        zdo.Set(s_itemKeyHashes[index], "");
+        GameObject drop = Instantiate(AttachedItem(index), m_dropSpawnPoint.position, Quaternion.identity);
+        ItemDrop.LoadFromZDO(drop.GetComponent<ItemDrop>().m_itemData, zdo, index);
+        zdo.Set(s_itemKeyHashes[index], 0);
         zdo.Set(s_variantKeyHashes[index], 0);
         UpdateVisual();
     }
@@ -203,11 +202,10 @@ public class ArmorStand : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateVisual()
     {
-        ZDO zdo = m_nview.GetZDO();
         for (int i = 0; i < m_slots.Count; i++)
         {
-            string itemName = zdo.GetString(s_itemKeyHashes[i]);
-            SetVisualItem(i, string.IsNullOrEmpty(itemName) ? 0 : itemName.GetStableHashCode(), zdo.GetInt(s_variantKeyHashes[i], 0));
+            GameObject item = AttachedItem(i);
+            SetVisualItem(i, item != null ? item.name.GetStableHashCode() : 0, m_nview.GetZDO().GetInt(s_variantKeyHashes[i], 0));
         }
     }
 
@@ -237,7 +235,7 @@ public class ArmorStand : MonoBehaviour
     {
         for (int i = 0; i < m_slots.Count; i++)
         {
-            if (m_nview.GetZDO().GetString(s_itemKeyHashes[i]) == name)
+            if (AttachedItem(i)?.name == name)
             {
                 DropItem(i);
                 return;
@@ -249,7 +247,7 @@ public class ArmorStand : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_DestroyAttachment(long sender, int index)
     {
-        m_nview.GetZDO().Set(s_itemKeyHashes[index], "");
+        m_nview.GetZDO().Set(s_itemKeyHashes[index], 0);
         m_nview.GetZDO().Set(s_variantKeyHashes[index], 0);
         UpdateVisual();
     }
