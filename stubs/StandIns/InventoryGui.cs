@@ -89,6 +89,7 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = container;
         m_currentContainer.SetInUse(true);
         m_firstContainerUpdate = true;
+        if (Player.m_localPlayer != null) UpdateContainer(Player.m_localPlayer);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
