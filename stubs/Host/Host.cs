@@ -237,7 +237,7 @@ namespace ArmorGalleryHost
             Input.s_down.Clear();
         }
 
-        /// <summary>Carries out one command line and returns what it printed; false in Running after logout or quit.</summary>
+        /// <summary>Carries out one command line and returns what it printed; after logout or quit Running is false.</summary>
         public string Run(string line)
         {
             m_out.Clear();

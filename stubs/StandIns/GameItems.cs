@@ -92,7 +92,6 @@ public class ObjectDB : MonoBehaviour
 
 public class Inventory
 {
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -100,7 +99,6 @@ public class Inventory
 
     public Inventory(string name, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

@@ -132,7 +132,6 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
 
     /// <summary>Parameter types of a registered RPC after the sender, or null when none is registered.</summary>

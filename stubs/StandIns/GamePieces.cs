@@ -123,7 +123,6 @@ public class ArmorStand : MonoBehaviour
     private static int[] s_itemKeyHashes;
     private static int[] s_variantKeyHashes;
     private ZNetView m_nview;
-    private int m_pose;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -146,11 +145,8 @@ public class ArmorStand : MonoBehaviour
         m_nview.Register<int>("RPC_DropItem", RPC_DropItem);
         m_nview.Register<string>("RPC_DropItemByName", RPC_DropItemByName);
         m_nview.Register<int>("RPC_DestroyAttachment", RPC_DestroyAttachment);
-        m_pose = m_nview.GetZDO().GetInt(ZDOVars.s_pose, 0);
         InvokeRepeating("UpdateVisual", 0f, 4f);
     }
-
-    public int GetPose() => m_pose;
 
     /// <summary>The pose switch steps the pose; a slot switch takes an item of a type it supports while it is free.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -219,11 +215,7 @@ public class ArmorStand : MonoBehaviour
         m_visEquipment.CustomUpdate(0f, 0f);
     }
 
-    private void RPC_SetPose(long sender, int index)
-    {
-        m_nview.GetZDO().Set(ZDOVars.s_pose, index);
-        m_pose = index;
-    }
+    private void RPC_SetPose(long sender, int index) => m_nview.GetZDO().Set(ZDOVars.s_pose, index);
 
     private void RPC_SetVisualItem(long sender, int index, int hash, int variant) => SetVisualItem(index, hash, variant);
 

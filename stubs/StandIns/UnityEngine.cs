@@ -184,8 +184,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke(string methodName) => Engine.s_invokes.RemoveAll(i => i.Target == this && i.Method == methodName);
-        public void CancelInvoke() => Engine.s_invokes.RemoveAll(i => i.Target == this);
-        public bool IsInvoking(string methodName) => Engine.s_invokes.Any(i => i.Target == this && i.Method == methodName);
     }
 
     public class Transform : Component
@@ -330,8 +328,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random s_random = new System.Random();
-        public static void InitState(int seed) => s_random = new System.Random(seed);
+        private static readonly System.Random s_random = new System.Random();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_random.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_random.NextDouble() * (maxInclusive - minInclusive);
         public static float value => (float)s_random.NextDouble();
@@ -341,7 +338,6 @@ namespace UnityEngine
     {
         public static int Max(int a, int b) => Math.Max(a, b);
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     }
 
     public enum KeyCode

@@ -112,7 +112,7 @@ namespace ArmorGallery.Tests
             Session s = Session.LinkedStand();
             s.Do("zdo 1 pose int 15");
             Assert.Contains("Armor Stand: Pose 1/16", s.Do("use 1 +LeftAlt"));
-            Assert.Equal(0, s.Obj("1").GetComponent<ArmorStand>().GetPose());
+            Assert.Equal(0, s.Zdo("1").GetInt(ZDOVars.s_pose));
 
             s.Do("use 1", "click AG_PoseBtn");
             Assert.Equal(1, s.Zdo("1").GetInt(ZDOVars.s_pose));
