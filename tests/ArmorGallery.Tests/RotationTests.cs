@@ -155,15 +155,22 @@ namespace ArmorGallery.Tests
             Assert.Equal("BronzeHelm", s.Drawn("3", VisSlot.Helmet));
         }
 
-        [Fact]
-        public void Job17_And18_LinksSurviveARestartAndGearHungWithoutThePluginIsDropped()
+        private static Session SavedLinkedStand(string world)
         {
-            string world = Path.Combine(Directory.CreateTempSubdirectory("ag-world").FullName, "world.json");
             Session s = Session.Start(world);
             s.Do("spawn ArmorStand 0 0", "spawn piece_chest 3 0");
             s.Do(TwoSets);
             s.Do("use 1 +LeftShift", "use 2", "use 1 +LeftShift", "quit");
+            return s;
+        }
 
+        private static string NewWorld() => Path.Combine(Directory.CreateTempSubdirectory("ag-world").FullName, "world.json");
+
+        [Fact]
+        public void Job17_GearHungWhileThePluginWasNotLoadedIsDroppedAtTheStand()
+        {
+            string world = NewWorld();
+            Session s = SavedLinkedStand(world);
             s.Restart(world, vanilla: true);
             s.Do("give IronGreaves", "use 1 IronGreaves", "quit");
             Assert.Equal("IronGreaves", s.Drawn("1", VisSlot.Legs));
@@ -172,7 +179,17 @@ namespace ArmorGallery.Tests
             Assert.Contains("MESSAGE Erik: <color=#FFD700>Armor Gallery: Gear attached during vanilla session was safely dropped at the stand.</color>", s.Log.ToString());
             Assert.Contains("IronGreaves (0.00, 0.50, 1.00)", s.Do("list"));
             Assert.Equal(("IronHelm", "-"), (s.Drawn("1", VisSlot.Helmet), s.Drawn("1", VisSlot.Legs)));
+        }
+
+        [Fact]
+        public void Job18_LinksSurviveARestartAndRotationGoesOn()
+        {
+            string world = NewWorld();
+            Session s = SavedLinkedStand(world);
+            s.Restart(world);
+            Assert.DoesNotContain("safely dropped", s.Log.ToString());
             Assert.Contains("Locked - Linked (1 chest)", s.Do("hover 1"));
+            Assert.Equal("IronHelm", s.Drawn("1", VisSlot.Helmet));
             s.Do("wait 61");
             Assert.Equal("BronzeHelm", s.Drawn("1", VisSlot.Helmet));
         }
