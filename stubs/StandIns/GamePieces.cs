@@ -179,11 +179,9 @@ public class ArmorStand : MonoBehaviour
     public void DropItem(int index)
     {
         if (!HaveAttachment(index)) return;
-        ZDO zdo = m_nview.GetZDO();
-        GameObject drop = Instantiate(AttachedItem(index), m_dropSpawnPoint.position, Quaternion.identity);
-        ItemDrop.LoadFromZDO(drop.GetComponent<ItemDrop>().m_itemData, zdo, index);
-        zdo.Set(s_itemKeyHashes[index], 0);
-        zdo.Set(s_variantKeyHashes[index], 0);
+        SpawnDrop(index);
+        m_nview.GetZDO().Set(s_itemKeyHashes[index], 0);
+        m_nview.GetZDO().Set(s_variantKeyHashes[index], 0);
         UpdateVisual();
     }
 
@@ -191,7 +189,16 @@ public class ArmorStand : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnDestroyed()
     {
-        for (int i = 0; i < m_slots.Count; i++) DropItem(i);
+        for (int i = 0; i < m_slots.Count; i++)
+        {
+            if (AttachedItem(i) != null) SpawnDrop(i);
+        }
+    }
+
+    private void SpawnDrop(int index)
+    {
+        GameObject drop = Instantiate(AttachedItem(index), m_dropSpawnPoint.position, Quaternion.identity);
+        ItemDrop.LoadFromZDO(drop.GetComponent<ItemDrop>().m_itemData, m_nview.GetZDO(), index);
     }
 
     /// <summary>Draws each slot from its item key.</summary>
