@@ -23,7 +23,6 @@ namespace ArmorGalleryHost
             public long Owner { get; set; }
             public Dictionary<int, int> Ints { get; set; }
             public Dictionary<int, long> Longs { get; set; }
-            public Dictionary<int, float> Floats { get; set; }
             public Dictionary<int, string> Strings { get; set; }
             public Dictionary<int, float[]> Vec3s { get; set; }
             public Dictionary<int, long[]> ZDOIDs { get; set; }
@@ -37,7 +36,6 @@ namespace ArmorGalleryHost
                 m_owner = Owner,
                 m_ints = Ints,
                 m_longs = Longs,
-                m_floats = Floats,
                 m_strings = Strings,
                 m_vec3 = Vec3s.ToDictionary(p => p.Key, p => new Vector3(p.Value[0], p.Value[1], p.Value[2])),
                 m_zdoids = ZDOIDs.ToDictionary(p => p.Key, p => new ZDOID(p.Value[0], (uint)p.Value[1])),
@@ -64,7 +62,6 @@ namespace ArmorGalleryHost
                     Owner = zdo.m_owner,
                     Ints = zdo.m_ints,
                     Longs = zdo.m_longs,
-                    Floats = zdo.m_floats,
                     Strings = zdo.m_strings,
                     Vec3s = zdo.m_vec3.ToDictionary(e => e.Key, e => new[] { e.Value.x, e.Value.y, e.Value.z }),
                     ZDOIDs = zdo.m_zdoids.ToDictionary(e => e.Key, e => new[] { e.Value.UserID, (long)e.Value.ID }),

@@ -37,7 +37,6 @@ public class ZDO
     public long m_owner;
     public Dictionary<int, int> m_ints = new Dictionary<int, int>();
     public Dictionary<int, long> m_longs = new Dictionary<int, long>();
-    public Dictionary<int, float> m_floats = new Dictionary<int, float>();
     public Dictionary<int, string> m_strings = new Dictionary<int, string>();
     public Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
     public Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
