@@ -474,7 +474,7 @@ namespace ArmorGalleryHost
                 Print($"links: RotationEnabled={zdo.GetBool("RotationEnabled")} InLinkMode={zdo.GetBool("InLinkMode")} LinkUser='{zdo.GetString("LinkUser")}' LinkUserID={zdo.GetLong("LinkUserID")} AG_Locked={zdo.GetBool("AG_Locked")} WeaponsEquipped={zdo.GetBool("WeaponsEquipped")} LinkedChestCount={count} LinkedChestID={zdo.GetZDOID("LinkedChestID").ID}");
                 for (int i = 0; i < count; i++) Print($"  LinkedChest_{i}={zdo.GetZDOID("LinkedChest_" + i).ID} pos {zdo.GetVec3("LinkedChestPos_" + i, Vector3.zero)}");
                 Vector3 end = go.transform.position + Vector3.up * 0.9f;
-                List<Transform> beams = Engine_Beams().Where(b => Vector3.Distance(b.position + b.rotation * Vector3.forward * b.localScale.z, end) < 0.05f).ToList();
+                List<Transform> beams = Beams().Where(b => Vector3.Distance(b.position + b.rotation * Vector3.forward * b.localScale.z, end) < 0.05f).ToList();
                 Print($"beams: {beams.Count}" + string.Concat(beams.Select(b => $" from {b.position} length {b.localScale.z.ToString("F2", CultureInfo.InvariantCulture)}")));
                 return;
             }
@@ -498,7 +498,7 @@ namespace ArmorGalleryHost
 
         private static readonly int ArmorGalleryLockedHash = "AG_LOCKED".GetStableHashCode();
 
-        private static IEnumerable<Transform> Engine_Beams() =>
+        private static IEnumerable<Transform> Beams() =>
             Engine.AllComponents().OfType<Transform>().Where(t => t.name == BeamPrefab + "(Clone)");
 
         private void ShowPlayer()
