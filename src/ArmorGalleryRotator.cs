@@ -967,7 +967,8 @@ namespace ArmorGallery
 
         /// <summary>
         /// Leaving link mode clears the shared edit flags, then either starts rotation (moving
-        /// stand items into a chest the first time) or fully unlinks when no links remain. Entering
+        /// stand items into a chest the first time, or unlinking when they cannot all be moved)
+        /// or fully unlinks when no links remain. Entering
         /// refuses when another player holds the edit flags, records whether rotation was already
         /// on, writes this player as editor and draws the beams.
         /// </summary>
@@ -997,8 +998,14 @@ namespace ArmorGallery
                         {
                             // Only when rotation was off before linking: gear hanging on the stand
                             // is moved into the first empty chest row so it becomes one of the
-                            // sets.
-                            SaveStandItemsToChest();
+                            // sets. Gear that cannot be moved stays on the stand, which is then
+                            // left unlinked instead of being locked and drawn over it.
+                            if (!SaveStandItemsToChest())
+                            {
+                                ClearLink();
+                                StopConnectionEffects();
+                                return;
+                            }
                         }
 
                         myZn.GetZDO().Set("RotationEnabled", true);
@@ -1019,8 +1026,9 @@ namespace ArmorGallery
                     }
                     else
                     {
-                        // No chests linked! Automatically unlink and restore vanilla
-                        ClearStandItemsAndVisuals(unlinking: true);
+                        // No chests linked! Automatically unlink and restore vanilla; a stand that
+                        // was no gallery before keeps the gear hanging on it.
+                        if (m_wasAlreadyEnabledBeforeLinking) ClearStandItemsAndVisuals(unlinking: true);
                         ClearLink();
                         StopConnectionEffects();
                         if (Player.m_localPlayer != null)
@@ -1207,13 +1215,16 @@ namespace ArmorGallery
                 SaveLinkedChestsToZDO();
 
                 // Removing the last link unlinks the stand completely instead of leaving it
-                // rotating over nothing.
+                // rotating over nothing. A stand that was no gallery before this linking is
+                // neither cleared nor drawn, so the gear hanging on it is still there when
+                // linking ends.
+                bool keepsGear = s_activeLinkingStand == this && !m_wasAlreadyEnabledBeforeLinking;
                 if (m_linkedChests.Count == 0 && m_linkedChestZDOIDs.Count == 0)
                 {
-                    ClearStandItemsAndVisuals(unlinking: true);
+                    if (!keepsGear) ClearStandItemsAndVisuals(unlinking: true);
                     ClearLink();
                 }
-                else
+                else if (!keepsGear)
                 {
                     UpdateStandVisualsFromActiveRow();
                 }
@@ -2187,8 +2198,8 @@ namespace ArmorGallery
         /// Moves gear hanging on the stand into the first fully empty row of the linked chests,
         /// placing each item in the column of its slot so a later render finds it there. Each moved
         /// slot's stand keys are then cleared. Returns true when nothing needed moving or after
-        /// moving, and false when there is no chest, the key table is not found, or every row is
-        /// occupied.
+        /// moving, and false when there is no chest, the key table is not found, every row is
+        /// occupied, or an item had no cell in the chest and stayed on the stand.
         /// </summary>
         private bool SaveStandItemsToChest()
         {
@@ -2250,6 +2261,7 @@ namespace ArmorGallery
             // Keeps renders from running while the stand keys and the chest are half updated.
             m_isSyncing = true;
             bool changed = false;
+            bool leftOnStand = false;
 
             for (int i = 0; i < UI_COLUMN_SLOTS.Length; i++)
             {
@@ -2295,7 +2307,13 @@ namespace ArmorGallery
                 // shoulder item in column 5 of the target row.
                 loadedItem.m_gridPos = new Vector2i(i, targetRow);
 
-                inv.AddItem(loadedItem, new Vector2i(i, targetRow));
+                // A chest narrower than the column has no cell for the item, which then stays on
+                // the stand.
+                if (!inv.AddItem(loadedItem, new Vector2i(i, targetRow)))
+                {
+                    leftOnStand = true;
+                    continue;
+                }
                 changed = true;
 
                 // Key set to 0 after the move so the item is not still on the stand as well as in
@@ -2319,7 +2337,7 @@ namespace ArmorGallery
                 inv.m_onChanged();
             }
 
-            return true;
+            return !leftOnStand;
         }
 
         /// <summary>

@@ -47,6 +47,26 @@ namespace ArmorGallery.Tests
         }
 
         [Fact]
+        public void GearThatNoChestCellTakesStaysOnTheStandWhichIsLeftUnlinked()
+        {
+            Session s = Session.Start();
+            int helmetKey = (ZDOVars.s_item + 0).GetStableHashCode();
+            s.Do("spawn ArmorStand 0 0", "spawn piece_chest 3 0 6 1", "put 2 0 0 BronzeHelm", "give IronHelm", "use 1 IronHelm");
+            Assert.Contains("All linked chests are full!", s.Do("use 1 +LeftShift", "use 2", "use 1 +LeftShift"));
+            Assert.Equal("IronHelm", s.ZdoItem("1", helmetKey));
+            Assert.False(s.Zdo("1").GetBool("RotationEnabled"));
+
+            s.Do("spawn ArmorStand 5 0", "spawn piece_chest_wood 8 0 5 2", "give WoolCape", "give IronHelm", "use 3 WoolCape", "use 3 IronHelm");
+            s.Do("use 3 +LeftShift", "use 4", "use 3 +LeftShift");
+            Assert.Equal(("IronHelm", "WoolCape"), (s.Cell(s.Chest("4"), 0, 0), s.ZdoItem("3", (ZDOVars.s_item + 3).GetStableHashCode())));
+            Assert.False(s.Zdo("3").GetBool("RotationEnabled"));
+
+            s.Do("spawn ArmorStand 0 5", "give IronHelm", "use 5 IronHelm", "use 5 +LeftShift", "use 2", "use 4", "use 4", "use 2");
+            Assert.Contains("Linking Mode Finished (Unlinked)", s.Do("use 5 +LeftShift"));
+            Assert.Equal("IronHelm", s.ZdoItem("5", helmetKey));
+        }
+
+        [Fact]
         public void LeavingLinkingModeWithoutChestsUnlinksTheStand()
         {
             Session s = Session.LinkedStand();
