@@ -740,11 +740,16 @@ namespace ArmorGallery
             for (int i = 0; i < m_linkedChestZDOIDs.Count; i++)
             {
                 standZn.GetZDO().Set("LinkedChest_" + i, m_linkedChestZDOIDs[i]);
-                // A position is only written where m_linkedChests has an entry at the same index;
-                // entries without one keep whatever position was stored.
-                if (i < m_linkedChests.Count && m_linkedChests[i] != null)
+                // A position is only written from the loaded chest with this entry's ID, since
+                // the two lists need not share an order; entries without one keep whatever
+                // position was stored.
+                for (int j = 0; j < m_linkedChests.Count; j++)
                 {
-                    standZn.GetZDO().Set("LinkedChestPos_" + i, m_linkedChests[i].transform.position);
+                    ZNetView chestZn = m_linkedChests[j] != null ? m_linkedChests[j].GetComponent<ZNetView>() : null;
+                    if (chestZn != null && chestZn.IsValid() && chestZn.GetZDO().m_uid == m_linkedChestZDOIDs[i])
+                    {
+                        standZn.GetZDO().Set("LinkedChestPos_" + i, m_linkedChests[j].transform.position);
+                    }
                 }
             }
 

@@ -237,6 +237,13 @@ namespace ArmorGallery.Tests
             rotator.SaveLinkedChestsToZDO();
             Assert.Equal((3, new ZDOID(1L, 777u)), (stand.GetInt("LinkedChestCount"), stand.GetZDOID("LinkedChest_2")));
             Assert.Equal(3, rotator.GetLinkedChestCount());
+
+            ZDOID gone = new ZDOID(1L, 888u);
+            stand.Set("LinkedChestPos_0", new Vector3(9f, 0f, 9f));
+            rotator.GetLinkedChestZDOIDs().Insert(0, gone);
+            rotator.SaveLinkedChestsToZDO();
+            s.Do("wait 1");
+            Assert.Equal((gone, new Vector3(3f, 0f, 0f)), (stand.GetZDOID("LinkedChest_0"), stand.GetVec3("LinkedChestPos_1", Vector3.zero)));
         }
     }
 }
