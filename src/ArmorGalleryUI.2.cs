@@ -29,6 +29,12 @@ namespace ArmorGallery
             if (gui == null || targetChest == null) return;
 
             Container currentChest = (Container)currentContainerField.GetValue(gui);
+            if (currentChest != targetChest && targetChest.IsInUse())
+            {
+                if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Armor Gallery: Chest is in use by another player!", 0, null);
+                return;
+            }
+
             if (currentChest != null && currentChest != targetChest)
             {
                 currentChest.SetInUse(false);

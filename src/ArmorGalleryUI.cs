@@ -83,10 +83,11 @@ namespace ArmorGallery
         private static FieldInfo leftItemField = typeof(Humanoid).GetField("m_leftItem", BindingFlags.NonPublic | BindingFlags.Instance);
 
         /// <summary>
-        /// Pages the open container panel to another chest. The steps run in order: release the old
-        /// chest, take network ownership of the new one, mark it in use, retarget the gui's
-        /// current-container field and force a grid rebuild. The overlay is rebuilt only after
-        /// that, because InjectUI reads the grid size of the new chest.
+        /// Pages the open container panel to another chest unless another player has it open. The
+        /// steps run in order: release the old chest, take network ownership of the new one, mark
+        /// it in use, retarget the gui's current-container field and force a grid rebuild. The
+        /// overlay is rebuilt only after that, because InjectUI reads the grid size of the new
+        /// chest.
         /// </summary>
         public static void SwitchToContainer(InventoryGui gui, Container targetChest)
         {
@@ -95,6 +96,14 @@ namespace ArmorGallery
             // Read through reflection because the field is private; a chest paged to itself is not
             // released and then re-marked.
             Container currentContainer = (Container)currentContainerField.GetValue(gui);
+
+            // A chest that another player has open stays theirs, so two players never edit it at
+            // once.
+            if (currentContainer != targetChest && targetChest.IsInUse())
+            {
+                if (Player.m_localPlayer != null) Player.m_localPlayer.Message(MessageHud.MessageType.Center, "Armor Gallery: Chest is in use by another player!");
+                return;
+            }
 
             // Close current
             if (currentContainer != null && currentContainer != targetChest)

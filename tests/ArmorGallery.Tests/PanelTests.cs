@@ -173,6 +173,12 @@ namespace ArmorGallery.Tests
 
             s.Do("click AG_PrevChestBtn");
             Assert.Contains("\"Chest 1/2\"", s.Do("ui"));
+
+            s.Obj("3").GetComponent<Container>().SetInUse(true);
+            s.Zdo("3").SetOwner(99L);
+            Assert.Contains("Chest is in use by another player!", s.Do("key E"));
+            Assert.Same(s.Obj("2").GetComponent<Container>(), InventoryGui.instance.GetCurrentContainer());
+            Assert.Equal(99L, s.Zdo("3").GetOwner());
         }
 
         [Fact]
