@@ -209,6 +209,10 @@ namespace ArmorGallery
             {
                 if (uiElements[i] != null)
                 {
+                    // Detached first: Destroy takes effect only at the end of the frame, and a
+                    // highlight still under its slot would be found by name and reused by a
+                    // rebuild in the same frame.
+                    uiElements[i].transform.SetParent(null, false);
                     UnityEngine.Object.Destroy(uiElements[i]);
                 }
             }
