@@ -244,9 +244,10 @@ namespace ArmorGallery
                     nview.ClaimOwnership();
                 }
 
-                // Ensure that any items remaining on the stand are back in the chest so the chest retains possession
+                // The item keys of a rotating stand hold only a copy of the outfit drawn from a chest
+                // row, so they are cleared, not saved into the chest again as new items
                 LoadLinkedChestsFromZDO();
-                SaveStandItemsToChest();
+                ClearStandItemsAndVisuals();
 
                 // Perform initial stand visual update
                 if (m_linkedChests.Count > 0)
