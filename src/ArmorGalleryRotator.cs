@@ -972,10 +972,10 @@ namespace ArmorGallery
 
         /// <summary>
         /// Leaving link mode clears the shared edit flags, then either starts rotation (moving
-        /// stand items into a chest the first time, or unlinking when they cannot all be moved)
-        /// or fully unlinks when no links remain. Entering
-        /// refuses when another player holds the edit flags, records whether rotation was already
-        /// on, writes this player as editor and draws the beams.
+        /// stand items into a chest the first time, or unlinking when they cannot all be moved) or
+        /// fully unlinks when no links remain. Entering refuses when another player holds the edit
+        /// flags, records whether rotation was already on, writes this player as editor and draws
+        /// the beams.
         /// </summary>
         public void ToggleLinkingMode()
         {
