@@ -51,7 +51,7 @@ namespace ArmorGallery
 
             targetChest.SetInUse(true);
 
-            gui.m_autoCloseDistance = (float)ArmorGalleryPlugin.configMaxLinkDistance.Value + 5.0f;
+            gui.m_autoCloseDistance = ArmorGalleryPlugin.configMaxLinkDistance.Value + 5.0f;
 
             if (firstContainerUpdateField != null)
             {
@@ -203,7 +203,7 @@ namespace ArmorGallery
                 }
             }
 
-            float searchRadius = (float)ArmorGalleryPlugin.configMaxLinkDistance.Value + 2f;
+            float searchRadius = ArmorGalleryPlugin.configMaxLinkDistance.Value + 2f;
             Collider[] colliders = Physics.OverlapSphere(container.transform.position, searchRadius);
             foreach (var c in colliders)
             {

@@ -1046,7 +1046,7 @@ namespace ArmorGallery
             if (Player.m_localPlayer == null || container == null || stand == null) return;
 
             Inventory chest = container.GetInventory();
-            Inventory playerInv = ((Humanoid)Player.m_localPlayer).GetInventory();
+            Inventory playerInv = Player.m_localPlayer.GetInventory();
             if (chest == null || playerInv == null) return;
 
             // Only iterate over the chest columns bounded by the Armor Stand slots
@@ -1073,7 +1073,7 @@ namespace ArmorGallery
                 if (chestItem != null && playerItem != null)
                 {
                     // Swap paths
-                    ((Humanoid)Player.m_localPlayer).UnequipItem(playerItem, false);
+                    Player.m_localPlayer.UnequipItem(playerItem, false);
 
                     // Copy grid position values
                     Vector2i chestPos = playerItem.m_gridPos;
@@ -1089,7 +1089,7 @@ namespace ArmorGallery
                     chestItem.m_gridPos = chestPos;
                     playerInv.AddItem(chestItem, chestPos);
 
-                    ((Humanoid)Player.m_localPlayer).EquipItem(chestItem, false);
+                    Player.m_localPlayer.EquipItem(chestItem, false);
                 }
                 else if (chestItem != null && playerItem == null)
                 {
@@ -1099,7 +1099,7 @@ namespace ArmorGallery
                     // between equipping and returning the item to the chest.
                     if (playerInv.AddItem(chestItem))
                     {
-                        ((Humanoid)Player.m_localPlayer).EquipItem(chestItem, false);
+                        Player.m_localPlayer.EquipItem(chestItem, false);
                     }
                     else
                     {
@@ -1144,7 +1144,7 @@ namespace ArmorGallery
         private static ItemDrop.ItemData GetPlayerEquippedItemForSlot(int slotIndex)
         {
             if (Player.m_localPlayer == null) return null;
-            Inventory inv = ((Humanoid)Player.m_localPlayer).GetInventory();
+            Inventory inv = Player.m_localPlayer.GetInventory();
             if (inv == null) return null;
 
             var allItems = inv.GetAllItems();
