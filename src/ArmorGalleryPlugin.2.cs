@@ -276,7 +276,7 @@ namespace ArmorGallery
                         {
                             if (pNview.GetZDO().GetOwner() == sender)
                             {
-                                pNview.InvokeRPC(sender, "Message", new object[] { 2, msg, 0 });
+                                pNview.InvokeRPC(sender, "Message", new object[] { (int)MessageHud.MessageType.Center, msg, 0 });
                                 sent = true;
                                 break;
                             }

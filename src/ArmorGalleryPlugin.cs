@@ -411,7 +411,7 @@ namespace ArmorGallery
                         {
                             // Only the matching player's view receives the message, through the
                             // game's "Message" RPC.
-                            pv.InvokeRPC(sender, "Message", 2, msg, 0);
+                            pv.InvokeRPC(sender, "Message", (int)MessageHud.MessageType.Center, msg, 0);
                             sent = true;
                             break;
                         }
