@@ -1820,10 +1820,10 @@ namespace ArmorGallery
             List<SetRef> validSets = GetAllPopulatedSets();
             if (validSets.Count == 0)
             {
-                Container card = GetPrimaryChest();
-                if (card != null)
+                Container primaryChest = GetPrimaryChest();
+                if (primaryChest != null)
                 {
-                    UpdateStandVisuals(card, 0, 1);
+                    UpdateStandVisuals(primaryChest, 0, 1);
                 }
             }
             else

@@ -542,15 +542,15 @@ namespace ArmorGallery
 
             // Index (h - 1) * w is the first slot of the last row, for example 18 in a 6x4 grid;
             // outside gallery mode the pose and stance buttons hang below that slot.
-            int bottomRightIndex = (h - 1) * w;
-            GameObject bottomRightSlot = GetSlotGameObject(elements, bottomRightIndex);
+            int bottomLeftIndex = (h - 1) * w;
+            GameObject bottomLeftSlot = GetSlotGameObject(elements, bottomLeftIndex);
 
             // 1. Pose / Stance Cycling Buttons
-            if (activeStand != null && rotator != null && (isGalleryMode || bottomRightSlot != null))
+            if (activeStand != null && rotator != null && (isGalleryMode || bottomLeftSlot != null))
             {
                 // Outside gallery mode this branch is reached only when the slot exists, so
-                // bottomRightSlot is never dereferenced while null.
-                Transform poseBtnParent = isGalleryMode ? gui.m_container.transform : bottomRightSlot.transform;
+                // bottomLeftSlot is never dereferenced while null.
+                Transform poseBtnParent = isGalleryMode ? gui.m_container.transform : bottomLeftSlot.transform;
 
                 GameObject poseBtnGo = new GameObject("AG_PoseBtn", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
                 poseBtnGo.transform.SetParent(poseBtnParent, false);
