@@ -2395,8 +2395,7 @@ namespace ArmorGallery
         public void SetRandomWeaponsEquipped()
         {
             // Roughly even chance of held or stowed on each rotation.
-            bool isWeapons = UnityEngine.Random.value > 0.5f;
-            SetWeaponsEquipped(isWeapons);
+            SetWeaponsEquipped(UnityEngine.Random.value > 0.5f);
         }
     }
 }

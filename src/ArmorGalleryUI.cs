@@ -366,8 +366,7 @@ namespace ArmorGallery
         /// </summary>
         public static ArmorStand GetLinkedArmorStand(Container container)
         {
-            string rejectReason;
-            if (container == null || !ArmorGalleryRotator.IsAcceptableContainer(container, out rejectReason)) return null;
+            if (container == null || !ArmorGalleryRotator.IsAcceptableContainer(container, out _)) return null;
 
             // Fast path that needs no physics query when the stand's rotator is already
             // registered.
@@ -1147,8 +1146,7 @@ namespace ArmorGallery
             Inventory inv = Player.m_localPlayer.GetInventory();
             if (inv == null) return null;
 
-            var allItems = inv.GetAllItems();
-            foreach (var item in allItems)
+            foreach (var item in inv.GetAllItems())
             {
                 // Only equipped items are checked, so a spare helmet in the backpack never matches
                 // column 0.
