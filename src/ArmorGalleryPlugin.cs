@@ -37,7 +37,6 @@ namespace ArmorGallery
         public static ConfigEntry<KeyCode> configPrevChestKey;
         public static ConfigEntry<KeyCode> configNextChestKey;
 
-        // New Configuration Entries
         public static ConfigEntry<RotationMode> configRotationMode;
         public static ConfigEntry<KeyCode> configModifierKey;
         public static ConfigEntry<KeyCode> configPoseModifierKey;
