@@ -290,13 +290,13 @@ namespace ArmorGallery
 
             // 1. POSE & STANCE CONTROL BUTTONS
             // Attach to the first cell of the last row
-            int col7Index = (height - 1) * width;
-            GameObject col7Go = GetSlotGameObject(elements, col7Index);
-            if (col7Go != null && activeStand != null && rotator != null)
+            int bottomLeftIndex = (height - 1) * width;
+            GameObject bottomLeftSlot = GetSlotGameObject(elements, bottomLeftIndex);
+            if (bottomLeftSlot != null && activeStand != null && rotator != null)
             {
                 // Pose button
                 GameObject poseBtnGo = new GameObject("AG_PoseBtn", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
-                poseBtnGo.transform.SetParent(col7Go.transform, false);
+                poseBtnGo.transform.SetParent(bottomLeftSlot.transform, false);
                 RectTransform poseRect = poseBtnGo.GetComponent<RectTransform>();
                 poseRect.anchorMin = new Vector2(0.5f, 0.5f);
                 poseRect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -330,7 +330,7 @@ namespace ArmorGallery
 
                 // Stance button
                 GameObject stanceBtnGo = new GameObject("AG_StanceBtn", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
-                stanceBtnGo.transform.SetParent(col7Go.transform, false);
+                stanceBtnGo.transform.SetParent(bottomLeftSlot.transform, false);
                 RectTransform stanceRect = stanceBtnGo.GetComponent<RectTransform>();
                 stanceRect.anchorMin = new Vector2(0.5f, 0.5f);
                 stanceRect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -366,14 +366,14 @@ namespace ArmorGallery
             // 2. NEXT/PREV CHEST NAVIGATION free slot placement
             if (linkedChests.Count > 1)
             {
-                int col8Index = (height - 1) * width + (width - 1);
-                GameObject col8Go = GetSlotGameObject(elements, col8Index);
+                int nextSlotIdx = (height - 1) * width + (width - 1);
+                GameObject nextSlot = GetSlotGameObject(elements, nextSlotIdx);
 
-                if (col8Go != null)
+                if (nextSlot != null)
                 {
                     // Next button
                     GameObject nextBtnGo = new GameObject("AG_NextChestBtn", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
-                    nextBtnGo.transform.SetParent(col8Go.transform, false);
+                    nextBtnGo.transform.SetParent(nextSlot.transform, false);
                     RectTransform nextRect = nextBtnGo.GetComponent<RectTransform>();
                     nextRect.anchorMin = new Vector2(0.5f, 0.5f);
                     nextRect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -411,7 +411,7 @@ namespace ArmorGallery
 
                     // Prev button
                     GameObject prevBtnGo = new GameObject("AG_PrevChestBtn", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
-                    prevBtnGo.transform.SetParent(col8Go.transform, false);
+                    prevBtnGo.transform.SetParent(nextSlot.transform, false);
                     RectTransform prevRect = prevBtnGo.GetComponent<RectTransform>();
                     prevRect.anchorMin = new Vector2(0.5f, 0.5f);
                     prevRect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -448,7 +448,7 @@ namespace ArmorGallery
                     uiElements.Add(prevBtnGo);
 
                     // Page indicator text
-                    TextMeshProUGUI pageLabel = CreateTMPText(col8Go.transform, "AG_PageLabel", font);
+                    TextMeshProUGUI pageLabel = CreateTMPText(nextSlot.transform, "AG_PageLabel", font);
                     RectTransform pageLabelRect = pageLabel.rectTransform;
                     pageLabelRect.anchorMin = new Vector2(0.5f, 0.5f);
                     pageLabelRect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -513,12 +513,12 @@ namespace ArmorGallery
                     uiElements.Add(labelTMP.gameObject);
                 }
 
-                int c8Index = y * width + (width - 1);
-                GameObject col8Go = GetSlotGameObject(elements, c8Index);
-                if (col8Go != null)
+                int equipSlotIdx = y * width + (width - 1);
+                GameObject equipSlotGo = GetSlotGameObject(elements, equipSlotIdx);
+                if (equipSlotGo != null)
                 {
                     GameObject equipBtnGo = new GameObject("AG_EquipBtn_" + y, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
-                    equipBtnGo.transform.SetParent(col8Go.transform, false);
+                    equipBtnGo.transform.SetParent(equipSlotGo.transform, false);
                     RectTransform eqRect = equipBtnGo.GetComponent<RectTransform>();
                     eqRect.anchorMin = new Vector2(0.5f, 0.5f);
                     eqRect.anchorMax = new Vector2(0.5f, 0.5f);
