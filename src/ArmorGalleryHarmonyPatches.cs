@@ -2,8 +2,8 @@
  * Hooks the game's logout and application-quit paths with Harmony prefixes that run before the
  * original methods. Both walk the shared static rotator list, skip entries whose rotator or stand
  * is gone, and clear only stands whose network data has rotation switched on, passing false for
- * the effects flag. Any exception is caught and logged so the game's own logout or quit still
- * proceeds.
+ * unlinking, so their item keys keep the lock marker. Any exception is caught and logged so the
+ * game's own logout or quit still proceeds.
  */
 using BepInEx;
 using HarmonyLib;
@@ -14,7 +14,7 @@ namespace ArmorGallery
     [HarmonyPatch(typeof(Game), "Logout")]
     public static class Game_Logout_Patch
     {
-        public static void Prefix() // Usar Prefix
+        public static void Prefix()
         {
             try
             {
@@ -27,7 +27,7 @@ namespace ArmorGallery
                         // is no data, so that stand is left as it is.
                         if (zNetView != null && zNetView.IsValid() && zNetView.GetZDO().GetBool("RotationEnabled"))
                         {
-                            rotator.ClearStandItemsAndVisuals(false); // VFX no es necesario en logout rápido
+                            rotator.ClearStandItemsAndVisuals(unlinking: false);
                         }
                     }
                 }
@@ -45,7 +45,7 @@ namespace ArmorGallery
     [HarmonyPatch(typeof(Game), "OnApplicationQuit")]
     public static class Game_OnApplicationQuit_Patch
     {
-        public static void Prefix() // Usar Prefix
+        public static void Prefix()
         {
             try
             {
@@ -56,7 +56,7 @@ namespace ArmorGallery
                         ZNetView zNetView = rotator.m_stand.GetComponent<ZNetView>();
                         if (zNetView != null && zNetView.IsValid() && zNetView.GetZDO().GetBool("RotationEnabled"))
                         {
-                            rotator.ClearStandItemsAndVisuals(false); // VFX no es necesario en cierre de app
+                            rotator.ClearStandItemsAndVisuals(unlinking: false);
                         }
                     }
                 }
